@@ -3,19 +3,21 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Management;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Win32;
-using ObdeDex.Annotations;
+using JetBrains.Annotations;
 using ObdeDex.Enums;
 using ObdeDex.Helpers;
 using ObdeDex.Models;
 using ObdeDex.Properties;
 using ObdeDex.Services;
 using static ObdeDex.Helpers.ViewHelpers;
+using Localization = ObdeDex.Helpers.Localization;
 
 namespace ObdeDex
 {
@@ -34,6 +36,9 @@ namespace ObdeDex
 
         [CanBeNull]
         private List<string> _currentMachineIps;
+
+        [CanBeNull]
+        private List<HardDrive> _hardDrives;
 
         [CanBeNull]
         private ICommand _copyClientNameToClipboardCommand;
@@ -117,6 +122,11 @@ namespace ObdeDex
         /// Список IP-адреов текущей машины
         /// </summary>
         public List<string> CurrentMachineIps => _currentMachineIps ?? (_currentMachineIps = GetCurrentMachineIps());
+
+        /// <summary>
+        /// Жесткие диски компьютера для выбора кода регистрации
+        /// </summary>
+        public List<HardDrive> HardDrives => _hardDrives ?? (_hardDrives = GetHardDrives());
 
         #region StartStopButtonsIsEnabled
 
@@ -569,6 +579,37 @@ namespace ObdeDex
             catch (Exception exception)
             {
                 Statistic.SendException(exception);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Получение списка жестких дисков через WMI
+        /// </summary>
+        private static List<HardDrive> GetHardDrives()
+        {
+            var result = new List<HardDrive>();
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher("SELECT Model, InterfaceType, SerialNumber FROM Win32_DiskDrive"))
+                using (var drives = searcher.Get())
+                {
+                    foreach (var drive in drives)
+                    {
+                        result.Add(new HardDrive
+                        {
+                            Model = drive["Model"]?.ToString(),
+                            Type = drive["InterfaceType"]?.ToString(),
+                            SerialNo = drive["SerialNumber"]?.ToString().Trim()
+                        });
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                Statistic.SendException(exception);
+                result.Clear();
             }
 
             return result;

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using ObdeDex.Annotations;
+using JetBrains.Annotations;
 
 namespace ObdeDex
 {

@@ -7,11 +7,12 @@ namespace ObdeDex.Services
     using System.Windows;
     using System.Windows.Data;
     using System.Windows.Threading;
-    using Annotations;
+    using JetBrains.Annotations;
     using Enums;
     using Helpers;
     using Models;
     using Timer = System.Timers.Timer;
+    using Localization = Helpers.Localization;
 
     /// <summary>Хранилище списка лицензий и пересчитанных рабочих мест</summary>
     public sealed class LicenseStorage

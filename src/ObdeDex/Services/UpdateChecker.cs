@@ -8,6 +8,7 @@ using ObdeDex.Enums;
 using ObdeDex.Helpers;
 using ObdeDex.Models;
 using ObdeDex.Views;
+using Localization = ObdeDex.Helpers.Localization;
 
 namespace ObdeDex.Services
 {

@@ -139,6 +139,7 @@ namespace ObdeDex.Services
                 _listener.Stop();
                 _listener = null;
                 connections = _connections.ToArray();
+                _connections.Clear();
             }
 
             foreach (var client in connections)

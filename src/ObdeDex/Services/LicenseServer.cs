@@ -153,18 +153,15 @@ namespace ObdeDex.Services
         }
 
         /// <summary>
-        /// Отключить последних клиентов тех продуктов, у которых подключено больше, чем рабочих мест
+        /// Отключить последних клиентов тех продуктов, у которых подключено больше клиентов, чем рабочих мест
         /// </summary>
         public void CheckClientsConnection()
         {
             foreach (var workplace in LicenseStorage.Instance.Workplaces.ToArray())
             {
-                var excess = workplace.ConnectedUsersCount - workplace.MaxWorkplaceCount;
-                if (excess <= 0)
-                    continue;
                 Client[] newest;
                 lock (_sync)
-                    newest = Clients.Where(c => c.ClientProduct == workplace.ProductLicenseType).Reverse().Take(excess).ToArray();
+                    newest = Clients.Where(c => c.ClientProduct == workplace.ProductLicenseType).Skip(workplace.MaxWorkplaceCount).ToArray();
                 foreach (var client in newest)
                 {
                     ServerCounters.Increment(ServerCounter.ReleasedByLimit);

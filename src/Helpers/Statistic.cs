@@ -1,9 +1,6 @@
 using System;
-using System.Net;
-using System.Net.Http;
-using System.Threading.Tasks;
+using System.Threading;
 using ObdeDex.Models;
-using ObdeDex.Models.Exceptions;
 using ObdeDex.Services;
 
 namespace ObdeDex.Helpers
@@ -15,12 +12,15 @@ namespace ObdeDex.Helpers
     {
         private const string ProductName = "ObdeDex";
 
+        // Истина внутри отправки, которую начал Statistic: Task.Run в ApiClient переносит значение в отправку
+        private static readonly AsyncLocal<bool> IsSending = new AsyncLocal<bool>();
+
         /// <summary>
         /// Отправить событие запуска программы
         /// </summary>
         public static void SendEvent()
         {
-            ApiClient.SendStatisticAsync(CreateItem(Event.Start));
+            Send(CreateItem(Event.Start));
         }
 
         /// <summary>
@@ -34,13 +34,25 @@ namespace ObdeDex.Helpers
             DiagnosticLog.Exception(exception);
 
             // Ошибки самой отправки только пишутся в журнал, иначе недоступный сервер даст бесконечную отправку
-            if (exception is HttpRequestException || exception is WebException ||
-                exception is TaskCanceledException || exception is ClientException)
+            if (IsSending.Value)
                 return;
 
             var item = CreateItem(Event.Exception);
             item.Note = exception.ToString();
-            ApiClient.SendStatisticAsync(item);
+            Send(item);
+        }
+
+        private static void Send(StatisticItemDto item)
+        {
+            IsSending.Value = true;
+            try
+            {
+                ApiClient.SendStatisticAsync(item);
+            }
+            finally
+            {
+                IsSending.Value = false;
+            }
         }
 
         private static StatisticItemDto CreateItem(Event @event)

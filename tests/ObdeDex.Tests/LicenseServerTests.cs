@@ -78,6 +78,20 @@ namespace ObdeDex.Tests
         }
 
         [Fact]
+        public void LineLongerThanTheLimitClosesTheConnectionAtOnce()
+        {
+            _server.StartListening();
+            using (var client = Connect())
+            {
+                var stream = client.GetStream();
+                var bytes = System.Text.Encoding.UTF8.GetBytes(new string('a', 1025));
+                stream.Write(bytes, 0, bytes.Length);
+
+                Assert.Null(new StreamReader(stream).ReadLine());
+            }
+        }
+
+        [Fact]
         public void BlackListedUserIsAnsweredFalseAndLoggedUnlessIgnored()
         {
             var blackList = UserAdministrationService.Instance.BlackList;

@@ -22,6 +22,7 @@ namespace ObdeDex.Services
     public sealed class LicenseServer
     {
         private const int MaxConnections = 500;
+        private const int MaxLineLength = 1024;
         private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
         private static readonly TimeSpan KeepAliveTimeout = TimeSpan.FromMinutes(10);
 
@@ -258,12 +259,13 @@ namespace ObdeDex.Services
 
         /// <summary>
         /// Прочитать строку от клиента. Если за отведенное время строки нет - соединение закрывается
-        /// и выбрасывается <see cref="TimeoutException"/>
+        /// и выбрасывается <see cref="TimeoutException"/>; строка длиннее <see cref="MaxLineLength"/>
+        /// символов дает <see cref="InvalidDataException"/>
         /// </summary>
         /// <returns>Строка или null, если клиент закрыл соединение</returns>
         private static async Task<string> ReadLineAsync(Client client, StreamReader reader, TimeSpan timeout)
         {
-            var readTask = reader.ReadLineAsync();
+            var readTask = ReadLimitedLineAsync(reader);
             using (var delayCancellation = new CancellationTokenSource())
             {
                 var completed = await Task.WhenAny(readTask, Task.Delay(timeout, delayCancellation.Token)).ConfigureAwait(false);
@@ -285,6 +287,26 @@ namespace ObdeDex.Services
             }
 
             throw new TimeoutException();
+        }
+
+        /// <summary>
+        /// Прочитать строку до "\n" или "\r", не длиннее <see cref="MaxLineLength"/> символов
+        /// </summary>
+        /// <returns>Строка или null, если клиент закрыл соединение</returns>
+        private static async Task<string> ReadLimitedLineAsync(StreamReader reader)
+        {
+            var line = new StringBuilder();
+            var buffer = new char[1];
+            while (await reader.ReadAsync(buffer, 0, 1).ConfigureAwait(false) > 0)
+            {
+                if (buffer[0] == '\n' || buffer[0] == '\r')
+                    return line.ToString();
+                if (line.Length == MaxLineLength)
+                    throw new InvalidDataException($"строка длиннее {MaxLineLength} символов");
+                line.Append(buffer[0]);
+            }
+
+            return line.Length > 0 ? line.ToString() : null;
         }
 
         /// <summary>

@@ -78,12 +78,12 @@ namespace ObdeDex.Models
         public string SubComponentName { get; set; }
 
         /// <summary>
-        /// Гловал, если у компонента лицензия от локального сервера
+        /// True, если у компонента лицензия от локального сервера
         /// </summary>
         public bool IsServerLicenseIsLocal { get; set; }
 
         /// <summary>
-        /// Гловал, если у компонента лицензия от веб-сервера
+        /// True, если у компонента лицензия от веб-сервера
         /// </summary>
         public bool IsServerLicenseIsWeb { get; set; }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text;
 using System.Threading;
 
 namespace ObdeDex.Services
@@ -28,7 +29,7 @@ namespace ObdeDex.Services
         /// </summary>
         public static string TakeIntervalReport()
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
 
             for (int i = 0; i < Length; i++)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -18,13 +19,13 @@ namespace ObdeDex.Services
         /// <summary>
         /// Asynchronously gets a list of all components
         /// </summary>
-        public static async Task<System.Collections.Generic.List<ComponentDto>> GetAllComponentsAsync()
+        public static async Task<List<ComponentDto>> GetAllComponentsAsync()
         {
             Uri baseUri = await GetBaseUriAsync().ConfigureAwait(false);
             Uri requestUri = new Uri(baseUri, "/components/components");
             var response = await LazyClient.Value.GetAsync(requestUri).ConfigureAwait(false);
             await response.HandleErrorAsync().ConfigureAwait(false);
-            return await response.GetDataAsync<System.Collections.Generic.List<ComponentDto>>().ConfigureAwait(false);
+            return await response.GetDataAsync<List<ComponentDto>>().ConfigureAwait(false);
         }
 
         private static async Task<Uri> GetBaseUriAsync()
